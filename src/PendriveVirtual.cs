@@ -23,6 +23,7 @@ namespace PendriveVirtual {
     // ------------------------------------------------------------------ configuración
     internal static class Cfg {
         public const string Version = "1.1.0";
+        public const string Title = "Pendrive Virtual";
         const string DefaultServer = "https://pendrive.example";
 
         public static string Server {
