@@ -17,6 +17,8 @@ namespace PendriveVirtual.Tests
         public readonly string Url;
         readonly Process server;
         readonly string oldPath = Environment.GetEnvironmentVariable("PATH");
+        readonly string oldServer = Environment.GetEnvironmentVariable("PV_SERVER");
+        readonly string oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         readonly string oldDir = Environment.CurrentDirectory;
 
         public StubServer()
@@ -43,9 +45,9 @@ namespace PendriveVirtual.Tests
         public void Dispose()
         {
             Environment.CurrentDirectory = oldDir;
-            Environment.SetEnvironmentVariable("PV_SERVER", null);
+            Environment.SetEnvironmentVariable("PV_SERVER", oldServer);
             Environment.SetEnvironmentVariable("PATH", oldPath);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldDataHome);
             // SIGTERM, so that the server also stops the rclone serve it started.
             Process.Start("kill", server.Id.ToString()).WaitForExit();
             server.WaitForExit(10000);
