@@ -48,7 +48,7 @@ namespace PendriveVirtual
                     return;
                 }
                 // On runtimes that reject the combined value, fall back to TLS 1.2 alone.
-                try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288); } // TLS 1.2 + 1.3
+                try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
                 catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
                 Updater.Cleanup();
                 Application.EnableVisualStyles();
