@@ -2,10 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Windows.Forms;
-using Microsoft.Win32;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Web.Script.Serialization;
 
 namespace PendriveVirtual
 {

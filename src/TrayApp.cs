@@ -1,13 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 
 namespace PendriveVirtual
 {
